@@ -15,7 +15,7 @@ class SampleForm : Form
             @"<([a-z][a-z0-9]*|o:p)(|\s[^>]*)>|</([a-z][a-z0-9]*|o:p)>|<!--(?:.*?)-->",
             RegexOptions.IgnoreCase | RegexOptions.Multiline);
     static readonly Regex rxAttr = new Regex(
-            @"\b([^\x00-\x1F\x20\x22\x27\x2F\x3D\x3E]+)\s*(?:=\s*(?:([^\x20\x22\x27\x3C\x3D\x3E\x60]+)|'([^']*)'|\x22([^x22]*)\x22))?",
+            @"\b([^\x00-\x1F\x20\x22\x27\x2F\x3D\x3E]+)\s*(?:=\s*(?:([^\x20\x22\x27\x3C\x3D\x3E\x60]+)|'([^']*)'|\x22([^\x22]*)\x22))?",
             RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
     TextBox txtAdoc;
@@ -52,7 +52,7 @@ class SampleForm : Form
         this.txtAdoc.KeyDown += (s,e) => {
             // A multiline TextBox does not select all of its text on Ctrl+A by itself, so this
             // handler does it.
-            if (e.Control && e.KeyCode == Keys.A) ((TextBox)s).SelectAll();
+            if (e.Control && e.KeyCode == Keys.A) { ((TextBox)s).SelectAll(); e.Handled = true; }
         };
 
         this.Resize += (s,e) => { MyResize(); };
@@ -75,7 +75,8 @@ class SampleForm : Form
             if (str != null) {
                 this.txtAdoc.Text = str;
                 this.txtAdoc.Focus();
-                this.txtAdoc.SelectAll();
+                // Mono's SelectAll selects nothing while the caret stands after a closing newline.
+                this.txtAdoc.Select(0, this.txtAdoc.TextLength);
             }
             else {
                 this.txtAdoc.Text = "Parse Failed";
@@ -276,7 +277,7 @@ class SampleForm : Form
         int p1 = -1;
         int p2 = -1;
         // ncols counts the columns of the current row, including extra colspan columns. maxcols
-        // takes its maximum each time a new <tr> begins.
+        // takes its maximum each time a new <tr> begins, and once more after the last row.
         int ncols = 0;
         int maxcols = 0;
         adocText.AppendLine("|==="); // text-block adoc start
@@ -382,6 +383,7 @@ class SampleForm : Form
             }
             m = m.NextMatch();
         }
+        maxcols = Math.Max(maxcols, ncols);
         adocText.AppendLine("|==="); // text-block adoc end
         // .text-align, .vertical-align が不要なら削除する
         adocText = adocText.Replace("<.<", "");
