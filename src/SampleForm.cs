@@ -430,7 +430,7 @@ class SampleForm : Form
         int pos = 0;
         // Tabs, spaces, braces and semicolons are removed so that each remaining line reads
         // "name:value".
-        Regex crlfsp = new Regex(@"[\t {};]");
+        Regex spacesBracesSemicolons = new Regex(@"[\t {};]");
         Dictionary<string, string> stdClassf = new Dictionary<string, string>();
         stdClassf.Add("color", "black");
         stdClassf.Add("background", "black");
@@ -442,7 +442,7 @@ class SampleForm : Form
         int posTdDefEnd = (posTdDefBegin >= 0) ? styleText.IndexOf(";}", posTdDefBegin) : -1;
         if (posTdDefEnd >= 0) {
             string defTdClassText = styleText.Substring(posTdDefBegin, (posTdDefEnd + ";}".Length) - posTdDefBegin);
-            foreach (string s in crlfsp.Replace(defTdClassText, "").Replace("\r\n", "\n").Split(new char[] { '\r', '\n' })) {
+            foreach (string s in spacesBracesSemicolons.Replace(defTdClassText, "").Replace("\r\n", "\n").Split(new char[] { '\r', '\n' })) {
                 string[] ss = s.Split(new char[] { ':' });
                 // Only the four tracked properties are taken; all other declarations are ignored.
                 if (stdClassf.ContainsKey(ss[0])) {
@@ -463,7 +463,7 @@ class SampleForm : Form
             if (endPos < 0) break;
             pos = endPos + ";}".Length;
             string classDef = styleText.Substring(classBegin, pos - classBegin);
-            string[] fmts = crlfsp.Replace(classDef, "").Replace("\r\n", "\n").Split(new char[] { '\r', '\n' });
+            string[] fmts = spacesBracesSemicolons.Replace(classDef, "").Replace("\r\n", "\n").Split(new char[] { '\r', '\n' });
             // After whitespace is stripped, the first line holds the rest of the selector, e.g.
             // ".xl65" gives the key "xl65". This is the form used in td class attributes.
             string xlxx = "xl" + fmts[0];
